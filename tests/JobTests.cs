@@ -57,6 +57,7 @@ public class JobTests
         {
             imap.Connect("imap.gmail.com", 993, true);
             imap.Authenticate("me@mail.test", "secret");
+            // Append(MimeMessage) is MailKit's extension: without "using MailKit" LINQ's lazy Append binds and nothing is sent.
             imap.Inbox.Append(MimeMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(message))));
         }
     }
