@@ -78,7 +78,7 @@ namespace OutLookWin
         public RichTextBox txtmes = new RichTextBox();
         public Button btnSendM = new Button();
 
-        public ImapClient client = new ImapClient("imap.gmail.com", 993, true, SslProtocols.Default);
+        public ImapClient client = new ImapClient("imap.gmail.com", 993, true, SslProtocols.None);
 
         public void initCompOne()
         {
