@@ -294,7 +294,8 @@ namespace OutLookWin
                 sw.WriteLine("From: " + from[0].Address);
                 sw.WriteLine("Subject: " + message.Subject);
 
-                String text = message.TextBody.ContentStream;
+                // An HTML-only message has no text body and is saved with an empty one.
+                String text = message.TextBody == null ? "" : message.TextBody.ContentStream;
                 // These are quoted-printable codes for a space, a non-breaking space and a line
                 // feed; all three become a plain space, so line breaks in the body are flattened.
                 text = text.Replace("=20", " ");

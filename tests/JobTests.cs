@@ -101,6 +101,9 @@ public class JobTests
     {
         string subject = "qp " + Guid.NewGuid();
         Deliver("From: qp@mail.test\r\nSubject: " + subject + "\r\nContent-Transfer-Encoding: quoted-printable\r\n\r\none=20two=A0three=0Afour\r\n");
+        // A message with no text/plain part is listed too, with an empty body.
+        string html = "html " + Guid.NewGuid();
+        Deliver("From: html@mail.test\r\nSubject: " + html + "\r\nContent-Type: text/html\r\n\r\n<p>only html</p>\r\n");
         Program p = LoggedIn();
         p.btnRet_Click(null, EventArgs.Empty);
 
@@ -112,6 +115,8 @@ public class JobTests
         }
         int qp = p.lb.Items.IndexOf("qp@mail.test - " + subject);
         Assert.Equal("one two three four", File.ReadAllLines("Mail/MSG" + qp + ".txt")[2]);
+        int htmlOnly = p.lb.Items.IndexOf("html@mail.test - " + html);
+        Assert.Equal("", File.ReadAllLines("Mail/MSG" + htmlOnly + ".txt")[2]);
     }
 
     [Fact]

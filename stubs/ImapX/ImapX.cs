@@ -111,10 +111,12 @@ namespace ImapX
             MimeMessage message = folder.GetMessage(uid);
             From = message.From.Mailboxes.Select(m => new MailAddress { Address = m.Address }).ToList();
             Subject = message.Subject;
-            // The text/plain part as it was transferred: quoted-printable codes are left in.
-            TextPart text = message.BodyParts.OfType<TextPart>().First(p => p.IsPlain);
-            using (StreamReader reader = new StreamReader(text.Content.Stream))
-                TextBody = new MessageBody { ContentStream = reader.ReadToEnd() };
+            // The text/plain part as it was transferred: quoted-printable codes are left in. A message without
+            // one (HTML only) has no TextBody.
+            TextPart text = message.BodyParts.OfType<TextPart>().FirstOrDefault(p => p.IsPlain);
+            if (text != null)
+                using (StreamReader reader = new StreamReader(text.Content.Stream))
+                    TextBody = new MessageBody { ContentStream = reader.ReadToEnd() };
         }
     }
 
