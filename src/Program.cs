@@ -288,10 +288,12 @@ namespace OutLookWin
                 msgnr--;
                 message.Process();
                 ImapX.MailAddress[] from = message.From.ToArray();
+                // A message without a From address is listed and saved with an empty one.
+                String address = from.Length > 0 ? from[0].Address : "";
                 // An existing file with the same number is overwritten, so files from a larger
                 // earlier inbox keep their old numbers.
                 sw = new StreamWriter("Mail\\MSG" + msgnr + ".txt");
-                sw.WriteLine("From: " + from[0].Address);
+                sw.WriteLine("From: " + address);
                 sw.WriteLine("Subject: " + message.Subject);
 
                 // An HTML-only message has no text body and is saved with an empty one.
@@ -306,7 +308,7 @@ namespace OutLookWin
                 sw.Close();
                 // Inserting at the top while numbering downward keeps list index i paired with
                 // file MSGi, which lb_DoubleClick depends on.
-                lb.Items.Insert(0, from[0].Address + " - " + message.Subject);
+                lb.Items.Insert(0, address + " - " + message.Subject);
             }
 
             fr.Cursor = Cursors.Default;
