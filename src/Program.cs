@@ -47,7 +47,7 @@ namespace OutLookWin
             p.initCompOne();
         }
 
-        public Form fr = new Form();
+        public Form frMain = new Form();
         public Label lbInbox = new Label();
         public ListBox lb = new ListBox();
         public Button btnRet = new Button();
@@ -59,7 +59,7 @@ namespace OutLookWin
         public MenuItem miSett = new MenuItem("Settings");
         public MenuItem miOut = new MenuItem("Logout");
 
-        public Form fr1 = new Form();
+        public Form frLogin = new Form();
 
         public Label lbEmail = new Label();
         public TextBox txtEmail = new TextBox();
@@ -67,10 +67,10 @@ namespace OutLookWin
         public TextBox txtPass = new TextBox();
         public Button btnLogin = new Button();
 
-        public Form fr2 = new Form();
+        public Form frRead = new Form();
         public RichTextBox rtxt = new RichTextBox();
 
-        public Form fr3 = new Form();
+        public Form frSend = new Form();
         public Label lbTo = new Label();
         public TextBox txtTo = new TextBox();
         public Label lbSubject = new Label();
@@ -102,14 +102,14 @@ namespace OutLookWin
                 sr.Close();
             }
 
-            fr1.Controls.Add(lbEmail);
-            fr1.Controls.Add(txtEmail);
-            fr1.Controls.Add(lbPass);
-            fr1.Controls.Add(txtPass);
-            fr1.Controls.Add(btnLogin);
-            fr1.Text = "Login";
-            fr1.Size = new Size(300, 160);
-            fr1.ShowDialog();
+            frLogin.Controls.Add(lbEmail);
+            frLogin.Controls.Add(txtEmail);
+            frLogin.Controls.Add(lbPass);
+            frLogin.Controls.Add(txtPass);
+            frLogin.Controls.Add(btnLogin);
+            frLogin.Text = "Login";
+            frLogin.Size = new Size(300, 160);
+            frLogin.ShowDialog();
         }
 
         public void btnLogin_Click(object sender, EventArgs e)
@@ -131,8 +131,8 @@ namespace OutLookWin
 
             // The main window opens from inside this handler, so this call does not return until
             // that window is closed.
-            fr1.Visible = false;
-            fr1.Close();
+            frLogin.Visible = false;
+            frLogin.Close();
 
             initCompTwo();
         }
@@ -171,7 +171,7 @@ namespace OutLookWin
             miFile.MenuItems.Add(miSend);
             miFile.MenuItems.Add(miSett);
             miFile.MenuItems.Add(miOut);
-            fr.Menu = mm;
+            frMain.Menu = mm;
             // Settings has no handler and stays disabled.
             miSett.Enabled = false;
 
@@ -180,12 +180,12 @@ namespace OutLookWin
             btnRet.Click += new EventHandler(btnRet_Click);
             lb.DoubleClick += new EventHandler(lb_DoubleClick);
 
-            fr.Controls.Add(lbInbox);
-            fr.Controls.Add(lb);
-            fr.Controls.Add(btnRet);
-            fr.Text = "BJ Mail";
-            fr.Size = new Size(560, 540);
-            fr.ShowDialog();
+            frMain.Controls.Add(lbInbox);
+            frMain.Controls.Add(lb);
+            frMain.Controls.Add(btnRet);
+            frMain.Text = "BJ Mail";
+            frMain.Size = new Size(560, 540);
+            frMain.ShowDialog();
         }
 
         public void miOut_Click(object sender, EventArgs e)
@@ -210,27 +210,27 @@ namespace OutLookWin
             txtSubject.Text = "";
             txtTo.Text = "";
 
-            // fr3 and its button are reused each time the menu is chosen; removing first keeps a
+            // frSend and its button are reused each time the menu is chosen; removing first keeps a
             // single handler, so one click sends one message.
             btnSendM.Click -= new EventHandler(btnSendM_Click);
             btnSendM.Click += new EventHandler(btnSendM_Click);
 
-            fr3.Controls.Add(txtmes);
-            fr3.Controls.Add(lbTo);
-            fr3.Controls.Add(txtTo);
-            fr3.Controls.Add(lbSubject);
-            fr3.Controls.Add(txtSubject);
-            fr3.Controls.Add(btnSendM);
-            fr3.Text = "Send Mail";
-            fr3.Size = new Size(300, 330);
-            fr3.ShowDialog();
+            frSend.Controls.Add(txtmes);
+            frSend.Controls.Add(lbTo);
+            frSend.Controls.Add(txtTo);
+            frSend.Controls.Add(lbSubject);
+            frSend.Controls.Add(txtSubject);
+            frSend.Controls.Add(btnSendM);
+            frSend.Text = "Send Mail";
+            frSend.Size = new Size(300, 330);
+            frSend.ShowDialog();
         }
 
         public void btnSendM_Click(object sender, EventArgs e)
         {
             // Hiding the form first means a failed send still closes the dialog, and any exception
             // from building or sending the message shows one general failure box.
-            fr3.Visible = false;
+            frSend.Visible = false;
             try
             {
                 MailMessage mail = new MailMessage();
@@ -268,16 +268,16 @@ namespace OutLookWin
             rtxt.SetBounds(15, 15, 200, 150);
             rtxt.Text = text;
 
-            fr2.Text = "Mail";
-            fr2.Controls.Add(rtxt);
-            fr2.ShowDialog();
+            frRead.Text = "Mail";
+            frRead.Controls.Add(rtxt);
+            frRead.ShowDialog();
         }
 
 
         public void btnRet_Click(object sender, EventArgs e)
         {
             lb.Items.Clear();
-            fr.Cursor = Cursors.WaitCursor;
+            frMain.Cursor = Cursors.WaitCursor;
 
             StreamWriter sw;
             // The count is read first so the loop can number files downward: with 3 messages, the
@@ -311,7 +311,7 @@ namespace OutLookWin
                 lb.Items.Insert(0, address + " - " + message.Subject);
             }
 
-            fr.Cursor = Cursors.Default;
+            frMain.Cursor = Cursors.Default;
         }
     }
 }
