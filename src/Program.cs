@@ -44,7 +44,7 @@ namespace OutLookWin
 
             // Each form is opened with ShowDialog, so Main returns only after the login window and
             // the main window it opens have closed.
-            p.initCompOne();
+            p.initLogin();
         }
 
         public Form frMain = new Form();
@@ -80,7 +80,7 @@ namespace OutLookWin
 
         public ImapClient client = new ImapClient("imap.gmail.com", 993, true, SslProtocols.None);
 
-        public void initCompOne()
+        public void initLogin()
         {
             lbEmail.SetBounds(15, 15, 40, 20);
             txtEmail.SetBounds(60, 12, 150, 20);
@@ -134,7 +134,7 @@ namespace OutLookWin
             frLogin.Visible = false;
             frLogin.Close();
 
-            initCompTwo();
+            initMain();
         }
 
         private static string ReadStoredPassword(string line)
@@ -158,7 +158,7 @@ namespace OutLookWin
             }
         }
 
-        public void initCompTwo()
+        public void initMain()
         {
             lbInbox.SetBounds(15, 30, 60, 20);
             lb.SetBounds(70, 50, 370, 350);

@@ -81,18 +81,18 @@ public class JobTests
         Assert.DoesNotContain("secret", saved[1]);
 
         Program next = new Program();
-        Closing(next.initCompOne);
+        Closing(next.initLogin);
         Assert.Equal("me@mail.test", next.txtEmail.Text);
         Assert.Equal("secret", next.txtPass.Text);
 
         // A password line that is not protected is shown as it is; a missing one leaves the box empty.
         File.WriteAllLines("User.txt", new[] { "me@mail.test", "plain" });
         next = new Program();
-        Closing(next.initCompOne);
+        Closing(next.initLogin);
         Assert.Equal("plain", next.txtPass.Text);
         File.WriteAllLines("User.txt", new[] { "me@mail.test" });
         next = new Program();
-        Closing(next.initCompOne);
+        Closing(next.initLogin);
         Assert.Equal("", next.txtPass.Text);
     }
 
