@@ -11,8 +11,8 @@ using MimeKit;
 using OutLookWin;
 using Xunit;
 
-// The jobs of Program, through its own handlers, against the servers of stubs/mailserver (me@mail.test, secret).
-public class JobTests
+// What Program does, through its own handlers, against the servers of stubs/mailserver (me@mail.test, secret).
+public class ProgramTests
 {
     // Runs action and closes each window it opens (ShowDialog, MessageBox); gives what each showed:
     // a message box's message, else the window's title.
